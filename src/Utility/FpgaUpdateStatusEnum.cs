@@ -1,0 +1,51 @@
+using System;
+
+
+namespace Agilent.SA.Utility
+{
+    /// <summary>
+    /// Enum to store FPGA Update Status
+    /// </summary>
+    public enum FpgaUpdateStatusEnum
+    {
+        /// <summary>
+        /// FPGA update status is not known
+        /// </summary>
+        Unknown,
+
+        /// <summary>
+        /// FPGA update query status only
+        /// </summary>
+        QueryOnly,
+        
+        /// <summary>
+        /// FPGA is up to date, no update required
+        /// </summary>
+        NotNeeded,
+
+        /// <summary>
+        /// FPGA is not up to date, update is required
+        /// </summary>
+        Required,
+
+        /// <summary>
+        /// FPGA update is in progress      
+        /// </summary>
+        InProgress,
+
+        /// <summary>
+        /// FPGA update has completed successfully      
+        /// </summary>
+        Completed,
+
+        /// <summary>
+        /// FPGA update has failed      
+        /// </summary>
+        Failed,
+
+        /// <summary>
+        /// FPGA file needed for update was not found     
+        /// </summary>
+        FileNotFound
+    }
+}
