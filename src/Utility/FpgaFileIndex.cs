@@ -144,8 +144,7 @@ namespace Agilent.SA.Utility
         /// </summary>
         private SortedSet<FpgaIndexEntry> _fpgaIndex = new SortedSet<FpgaIndexEntry>();
         /// <summary>
-        /// Groups entries by HardwareId. The group is filled only by the directory constructor,
-        /// after loading.
+        /// Groups entries by HardwareId. Both constructors fill it after loading.
         /// </summary>
         private SortedDictionary<string, SortedSet<FpgaIndexEntry>> _hwKeyToEntry = new SortedDictionary<string, SortedSet<FpgaIndexEntry>>();
 
@@ -171,34 +170,18 @@ namespace Agilent.SA.Utility
 
             if (loaded)
             {
-                // Organise the entries by hwId and revision for later access
-                foreach (FpgaIndexEntry entry in this._fpgaIndex)
-                {
-                    string hwKey = entry.HardwareId;
-                    SortedSet<FpgaIndexEntry> hwEntries;
-                    if (this._hwKeyToEntry.ContainsKey(hwKey))
-                    {
-                        hwEntries = this._hwKeyToEntry[hwKey];
-                    }
-                    else
-                    {
-                        hwEntries = new SortedSet<FpgaIndexEntry>();
-                        this._hwKeyToEntry.Add(hwKey, hwEntries);
-                    }
-
-                    hwEntries.Add(entry);
-                }
+                this.GroupEntriesByHardwareId();
             }
         }
 
         /// <summary>
-        /// This path fills _fpgaIndex only. _hwKeyToEntry stays empty, so GetEntries always returns
-        /// null for an index built this way.
+        /// Index of the given files, grouped by hardware id like the directory index.
         /// </summary>
         public FpgaFileIndex(List<string> fileList, IStatusReporter statusReporter)
         {
             this._statusReporter = statusReporter;
             this.ParseFileList(fileList);
+            this.GroupEntriesByHardwareId();
         }
 
         public SortedSet<FpgaIndexEntry> FpgaIndex
@@ -255,6 +238,27 @@ namespace Agilent.SA.Utility
 
 
         #region Construct Private Methods
+
+        private void GroupEntriesByHardwareId()
+        {
+            // Organise the entries by hwId and revision for later access
+            foreach (FpgaIndexEntry entry in this._fpgaIndex)
+            {
+                string hwKey = entry.HardwareId;
+                SortedSet<FpgaIndexEntry> hwEntries;
+                if (this._hwKeyToEntry.ContainsKey(hwKey))
+                {
+                    hwEntries = this._hwKeyToEntry[hwKey];
+                }
+                else
+                {
+                    hwEntries = new SortedSet<FpgaIndexEntry>();
+                    this._hwKeyToEntry.Add(hwKey, hwEntries);
+                }
+
+                hwEntries.Add(entry);
+            }
+        }
 
         private bool LoadFpgaIndexData(string directory)
         {

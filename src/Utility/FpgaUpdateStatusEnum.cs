@@ -46,6 +46,36 @@ namespace Agilent.SA.Utility
         /// <summary>
         /// FPGA file needed for update was not found     
         /// </summary>
-        FileNotFound
+        FileNotFound,
+
+        /// <summary>
+        /// Assembly queried, waiting to be checked for an update (same state as Unknown)
+        /// </summary>
+        Queued = Unknown,
+
+        /// <summary>
+        /// Assembly queried only, no update will be done (same state as QueryOnly)
+        /// </summary>
+        Idle = QueryOnly,
+
+        /// <summary>
+        /// A file with a new revision is queued for the assembly (same state as Required)
+        /// </summary>
+        UpdateRequested = Required,
+
+        /// <summary>
+        /// A file with the installed revision is queued for the assembly (same state as Required)
+        /// </summary>
+        ReversionRequested = Required,
+
+        /// <summary>
+        /// FPGA update has completed successfully (same state as Completed)
+        /// </summary>
+        Succeeded = Completed,
+
+        /// <summary>
+        /// FPGA update has completed successfully (same state as Completed)
+        /// </summary>
+        Updated = Completed
     }
 }

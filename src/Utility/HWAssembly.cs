@@ -7,7 +7,7 @@ namespace Agilent.SA.Utility
     /// </summary>
     internal class HWAssembly
     {
-        public AssemblyUpdate.TargetAssembly _targetAssembly;
+        public Agilent.SAPhysics.AssemblyUpdate.TargetAssembly _targetAssembly;
         public string _targetDescription;   // _TargetHwidAndRev component
         public string _targetHWIdRev;       // _TargetHwidAndRev component
         public string _targetRevision;      // _TargetHwidAndRev component

@@ -1,7 +1,5 @@
 using System;
 
-using Agilent.SA.Vft;
-
 
 
 namespace Agilent.SA.Utility
