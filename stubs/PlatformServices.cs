@@ -86,3 +86,148 @@ namespace Agilent.SA.SystemInternal
         #endregion
     }
 }
+
+namespace Agilent.SA.InstInterfaces
+{
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// Services of the application, one per interface type
+    /// </summary>
+    public static class InstrumentServiceProvider
+    {
+        private static readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
+
+        /// <summary>
+        /// Registers the service under T, replacing any earlier one
+        /// </summary>
+        public static void AddService<T>(T service)
+        {
+            lock (_services)
+            {
+                _services[typeof(T)] = service;
+            }
+        }
+
+        /// <summary>
+        /// The service registered under T, or null
+        /// </summary>
+        public static T GetService<T>() where T : class
+        {
+            lock (_services)
+            {
+                object service;
+                return _services.TryGetValue(typeof(T), out service) ? (T)service : null;
+            }
+        }
+
+        /// <summary>
+        /// Drops every registered service
+        /// </summary>
+        public static void Clear()
+        {
+            lock (_services)
+            {
+                _services.Clear();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Reset callbacks of classes with static state, for unit testing
+    /// </summary>
+    public static class StaticResetHandler
+    {
+        private static readonly Dictionary<Type, Action> _resetActions = new Dictionary<Type, Action>();
+
+        public static void Register(Type type, Action reset)
+        {
+            lock (_resetActions)
+            {
+                _resetActions[type] = reset;
+            }
+        }
+    }
+}
+
+namespace Agilent.SA.Utils
+{
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Reflection;
+
+    /// <summary>
+    /// Locations of installed programs
+    /// </summary>
+    public static class UserUtil
+    {
+        /// <summary>
+        /// The Program Files folder (the ProgramFiles environment value where it is set)
+        /// </summary>
+        public static string GetProgramFilesPath()
+        {
+            string path = Environment.GetEnvironmentVariable("ProgramFiles");
+            return string.IsNullOrEmpty(path) ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) : path;
+        }
+
+        /// <summary>
+        /// Full path of the folder under either Program Files folder, or null when it is in neither
+        /// </summary>
+        public static string FindFolderInProgramFiles(string folder)
+        {
+            foreach (string root in ProgramFilesFolders())
+            {
+                string path = Path.Combine(root, folder.TrimStart('\\'));
+                if (Directory.Exists(path))
+                {
+                    return path;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Full path of the file under either Program Files folder, or null when it is in neither
+        /// </summary>
+        public static string FindFileInProgramFiles(string file)
+        {
+            foreach (string root in ProgramFilesFolders())
+            {
+                string path = Path.Combine(root, file.TrimStart('\\'));
+                if (File.Exists(path))
+                {
+                    return path;
+                }
+            }
+            return null;
+        }
+
+        private static IEnumerable<string> ProgramFilesFolders()
+        {
+            yield return GetProgramFilesPath();
+            string x86 = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+            if (!string.IsNullOrEmpty(x86))
+            {
+                yield return x86;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Version and description of an assembly
+    /// </summary>
+    public static class AssemblyUtil
+    {
+        public static string GetVersion(Assembly assembly)
+        {
+            AssemblyFileVersionAttribute fileVersion = (AssemblyFileVersionAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyFileVersionAttribute));
+            return fileVersion != null ? fileVersion.Version : assembly.GetName().Version.ToString();
+        }
+
+        public static string GetDescription(Assembly assembly)
+        {
+            AssemblyDescriptionAttribute description = (AssemblyDescriptionAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyDescriptionAttribute));
+            return description != null ? description.Description : string.Empty;
+        }
+    }
+}

@@ -3,19 +3,10 @@ using System.Diagnostics;
 using System.Text;
 using System.Management;
 
-using Xsa.MMReg;
 using Xsa.InstConfiguration;
 
-using Agilent.SA.Instrument.Shared;
-using Agilent.SA.Instrument.Shared.Configuration;
 using Agilent.SA.InstInterfaces;
-using Agilent.SA.HardwareControl;
-using Agilent.PhysicsServer;
-using Agilent.Sa.Psp;
-using Agilent.Sa.Psp.GraphControlCommon;
 using Agilent.SA.SystemApplication;
-using Agilent.Sa.SystemInternal;
-using Agilent.SA.Types;
 using Agilent.Sa.SystemBase;
 using Agilent.SA.Utility;
 

@@ -1,0 +1,96 @@
+using System;
+using System.IO;
+using System.Linq;
+using Agilent.Sa.SystemBase;
+using Agilent.SA.SystemApplication;
+using Keysight.SA.InstConfInterfaces;
+using Xsa.InstConfiguration;
+using Xsa.SystemConfig;
+using Xunit;
+
+namespace UpdateFPGA.Tests
+{
+    public class ConfigurationTests : IDisposable
+    {
+        public ConfigurationTests()
+        {
+            xSAConfiguration.Reset();
+        }
+
+        public void Dispose()
+        {
+            xSAConfiguration.Reset();
+        }
+
+        /// <summary>The sample configuration beside the exe, copied to a file of the test's own.</summary>
+        internal static string CopyOfSampleConfig(TempFolder dir)
+        {
+            string file = Path.Combine(dir.Path, "config.xml");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, xSAConfigMaintenance.DefaultConfigFileName), file);
+            return file;
+        }
+
+        [Fact]
+        public void CreateInstanceLoadsTheConfigurationBesideTheExeAndHandsOutMaintenance()
+        {
+            xSAConfiguration.CreateInstance("N/A", null, true);
+
+            IxSAConfiguration config = xSAConfiguration.Instance;
+            Assert.True(xSAConfiguration.IsLoaded);
+            Assert.Equal("N9030B", config.ModelNumber);
+            Assert.Equal("PXA", ((IxSAHostID)config).ModelName);
+            Assert.Equal("MY55001234", config.SerialNumber);
+            Assert.Equal("SA", config.DefaultConfigName);
+            Assert.Equal(new[] { "SA" }, config.GetEnabledConfigurationNames(PhysicsImplementationEnum.PhysicsServer).ToArray());
+            IxSAProcessConfiguration sa = config.GetConfiguration("SA");
+            Assert.Equal("Signal Analyzer", sa.DisplayName);
+            Assert.Equal(ProductFamilyEnum.XSeriesSA, sa.ProductFamily);
+            Assert.Equal(2, sa.SlotNumber);
+            Assert.Equal("Second Signal Analyzer", config.GetConfiguration("SA2").DisplayName);
+            Assert.Null(config.GetConfiguration("none"));
+            Assert.NotNull(xSAConfiguration.MaintenanceInstance);
+        }
+
+        [Fact]
+        public void MaintenanceChangesAreWrittenAndReadBackByTheNextRun()
+        {
+            using (TempFolder dir = new TempFolder())
+            {
+                string file = CopyOfSampleConfig(dir);
+                xSAConfiguration.CreateInstance("N/A", file, true);
+                IxSAConfigMaintenance maintenance = xSAConfiguration.MaintenanceInstance;
+                maintenance.SetCurrentProcessConfig("SA2");
+                maintenance.GetMaintenanceInterface(xSAConfiguration.Instance.GetConfiguration("SA")).HWStatus = HWStatusEnum.PreBoot_InProgress;
+                Assert.True(maintenance.IsDirty);
+                maintenance.WriteConfigFile();
+
+                xSAConfiguration.Reset();
+                xSAConfiguration.CreateInstance("N/A", file, true);
+
+                Assert.Equal("SA2", xSAConfiguration.Instance.CurrentProcessConfigName);
+                Assert.Equal("Second Signal Analyzer", xSAConfiguration.Instance.CurrentProcessConfig.DisplayName);
+                Assert.Equal(HWStatusEnum.PreBoot_InProgress, xSAConfiguration.Instance.GetConfiguration("SA").HWStatus);
+            }
+        }
+
+        [Fact]
+        public void ChallengeAnsweredWithTheComputedCodeValidatesAndOthersDoNot()
+        {
+            // the configuration class sets up the key and validator of the maintenance interface
+            xSAConfiguration.CreateInstance("N/A", null, true);
+            const string validator = "xSAInstConfig-inst";
+            AuthenticationService service = AuthenticationService.Instance;
+
+            uint challenge = service.GenerateChallengeCode("client");
+            uint authCode = service.GenerateAuthCode("client", challenge, validator);
+
+            Assert.NotEqual(0u, authCode);
+            Assert.True(service.ValidateAuthorizationCode("client", authCode, validator));
+            Assert.True(service.ValidateAuthorizationCode("client", authCode.ToString(), validator));
+            Assert.False(service.ValidateAuthorizationCode("client", authCode + 1, validator));
+            Assert.False(service.ValidateAuthorizationCode("client", "not a code", validator));
+            Assert.False(service.ValidateAuthorizationCode("unknown client", authCode, validator));
+            Assert.False(service.ValidateAuthorizationCode("client", authCode, "unknown validator"));
+        }
+    }
+}
