@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Agilent.Sa.SystemBase;
 using Agilent.SA.SystemApplication;
 using Keysight.SA.InstConfInterfaces;
@@ -71,6 +72,49 @@ namespace UpdateFPGA.Tests
                 Assert.Equal("Second Signal Analyzer", xSAConfiguration.Instance.CurrentProcessConfig.DisplayName);
                 Assert.Equal(HWStatusEnum.PreBoot_InProgress, xSAConfiguration.Instance.GetConfiguration("SA").HWStatus);
             }
+        }
+
+        /// <summary>SystemInfo reads the configuration and registry once; this makes it read them again.</summary>
+        private static void ReinitializeSystemInfo()
+        {
+            typeof(SystemInfo).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        }
+
+        [Fact]
+        public void SystemInfoAnswersFromTheConfigurationAndTheRegistry()
+        {
+            xSAConfiguration.CreateInstance("N/A", null, true);
+            RegHelper.SetKeyValue(RegistryKeys.InstrumentConfigurationAndroidStorage, "FirmwareVersion", "A.23.10", "", false);
+            RegHelper.SetKeyValue(RegistryKeys.InstrumentConfigurationAndroidStorage, "ManufacturingModel", "", "", false);
+            ReinitializeSystemInfo();
+
+            Assert.Equal("N9030B", SystemInfo.ModelNumber);
+            Assert.Equal("PXA", SystemInfo.ModelName);
+            Assert.Equal(ProductFamilyEnum.XSeriesSA, SystemInfo.ProductFamily);
+            Assert.Equal("X-Series Signal Analyzer", SystemInfo.ModelDescription);
+            Assert.Equal("MY55001234", SystemInfo.SerialNumber);
+            Assert.Equal("MY55001234", SystemInfo.ScpiSerialNumber);
+            Assert.True(SystemInfo.UsesSerialNumber);
+            Assert.False(SystemInfo.IsSecureStorageInitialized);
+            Assert.Equal("A.23.10", SystemInfo.FirmwareLevel);
+            // no manufacturing model in secure storage or the registry: the default is seeded
+            Assert.Equal("EXA.RF.01", SystemInfo.MfgModel);
+            string productName;
+            RegHelper.TryGetKeyValue(RegistryKeys.InstrumentConfigurationAndroidStorage, "ProductName", out productName);
+            Assert.Equal("PXA SERIES", productName);
+
+            ReinitializeSystemInfo();
+            Assert.Equal("PXA SERIES", SystemInfo.ProductName);
+        }
+
+        [Fact]
+        public void FirmwareLevelFallsBackToTheMinimumForAnInvalidRegistryValue()
+        {
+            xSAConfiguration.CreateInstance("N/A", null, true);
+            RegHelper.SetKeyValue(RegistryKeys.InstrumentConfigurationAndroidStorage, "FirmwareVersion", "not a version", "", false);
+            ReinitializeSystemInfo();
+
+            Assert.Equal("A.19.50", SystemInfo.FirmwareLevel);
         }
 
         [Fact]
