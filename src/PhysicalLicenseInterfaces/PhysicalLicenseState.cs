@@ -45,4 +45,19 @@ namespace Agilent.SA.PhysicalLicenseInterfaces
         /// </summary>
         Empty
     }
+
+    /// <summary>
+    /// Tests on <see cref="PhysicalLicenseState"/>
+    /// </summary>
+    public static class PhysicalLicenseStateExtensions
+    {
+        /// <summary>
+        /// True for the states in which the license may be used: installed, checked out, owned or enabled
+        /// </summary>
+        public static bool IsActive(this PhysicalLicenseState state)
+        {
+            return state == PhysicalLicenseState.Installed || state == PhysicalLicenseState.CheckedOut
+                || state == PhysicalLicenseState.Owned || state == PhysicalLicenseState.Enabled;
+        }
+    }
 }
