@@ -846,7 +846,15 @@ namespace Xsa.InstConfiguration
             string path = RootPath + key + (string.IsNullOrEmpty(subKey) ? string.Empty : @"\" + subKey);
             using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey(path))
             {
-                regKey.SetValue(valueName, value == null ? string.Empty : (object)value, isExpandString ? RegistryValueKind.ExpandString : RegistryValueKind.Unknown);
+                object data = value == null ? string.Empty : (object)value;
+                if (isExpandString)
+                {
+                    regKey.SetValue(valueName, data, RegistryValueKind.ExpandString);
+                }
+                else
+                {
+                    regKey.SetValue(valueName, data);
+                }
             }
         }
     }

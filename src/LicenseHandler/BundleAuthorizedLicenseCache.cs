@@ -387,7 +387,7 @@ namespace Agilent.SA.LicenseHandler
                         if (LicenseHandler.DebugSwitch.TraceVerbose)
                             Trace.WriteLine(string.Format("BundleAuthorizedLicenseCache.Validate() firing {0}.Notify(Expired)", pl.Key), LicenseHandler.DebugSwitch.DisplayName);
 
-                        QueueNotification(pl, PhysicalLicenseEventType.Expire);
+                        QueueNotification(pl, PhysicalLicenseEventType.Expired);
                     }
                 }
             }

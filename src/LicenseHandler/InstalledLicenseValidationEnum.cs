@@ -8,7 +8,7 @@ namespace Agilent.SA.LicenseHandler
         /// <summary>
         /// The license validity has not been determined
         /// </summary>
-        ValidityUnknown = 0,
+        Uninitialized = 0,
 
         /// <summary>
         /// The license is valid.

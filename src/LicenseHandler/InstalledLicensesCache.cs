@@ -93,7 +93,7 @@ namespace Agilent.SA.LicenseHandler
         /// </summary>
         private void CacheInstalledLicenses()
         {
-            LicenseHandler.DiagTimer diagTimer = LicenseHandler.DiagTimer.ConditionallyCreateTimer("Caching ALP Licenses", "", TraceLevel.Verbose, lastStep: false);
+            LicenseHandler.DiagTimer diagTimer = LicenseHandler.DiagTimer.ConditionallyCreateTimer("Caching ALP Licenses", "", TraceLevel.Verbose, isBoot: false);
             try
             {
                 lock (_stateLock)
@@ -127,7 +127,7 @@ namespace Agilent.SA.LicenseHandler
                     }
                     if (enumList != null)
                     {
-                        LicenseHandler.DiagTimer timerValidation = LicenseHandler.DiagTimer.ConditionallyCreateTimer("Validate installed licenses", "", TraceLevel.Verbose, lastStep: false);
+                        LicenseHandler.DiagTimer timerValidation = LicenseHandler.DiagTimer.ConditionallyCreateTimer("Validate installed licenses", "", TraceLevel.Verbose, isBoot: false);
                         foreach (AgilentLicense alpLicense in enumList)
                         {
                             if (LicenseIsValid(alpLicense))

@@ -218,6 +218,7 @@ namespace Agilent.SA.LicenseHandler
 
             m_modelNumber = Agilent.SA.SystemApplication.SystemInfo.ModelNumber;
             PhysicalLicenseFactoryBase.ModelNumber = m_modelNumber;
+            PhysLicFeatureTemplates.Serve();
 
             m_modelNumberValidated = ! ModelRequiresValidation();
 
@@ -2565,7 +2566,7 @@ namespace Agilent.SA.LicenseHandler
         private string CreateLicenseInfoLine(CustomerLicenseInfo licInfo)
         {
             string info;
-            if (licInfo.LicenseSource == LicenseSourceEnum.UserVfile)
+            if (licInfo.LicenseSource == LicenseSourceEnum.ALP)
             {
                 info = RetrieveLicenseInfo(licInfo.Key); // from vfile
             }
@@ -3010,6 +3011,8 @@ namespace Agilent.SA.LicenseHandler
             System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
 
             PhysicalLicenseKey key = this.ParseOption(option, true);
+            feature = key.Feature;
+            ver = key.VersionText;
 
             ServiceEnabledLicenseInfo licenseInfo = new ServiceEnabledLicenseInfo(feature,
                                                                                   ver,
@@ -3231,7 +3234,7 @@ namespace Agilent.SA.LicenseHandler
 
             public bool HasBeenValidated
             {
-                get { return _installedLicense == null || _installedLicense.ValidationState != ValidationState.Unknown; }
+                get { return _installedLicense == null || _installedLicense.ValidationState != InstalledLicenseValidationEnum.Uninitialized; }
             }
 
             public CustomerLicenseInfo(InstalledLicense alpLicense, string modelNum)

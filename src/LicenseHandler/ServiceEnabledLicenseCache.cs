@@ -12,7 +12,6 @@ using Xsa.InstConfiguration;
 using Agilent.SA.PhysicalLicenseInterfaces;
 using Agilent.SA.LicenseHandlerInterfaces;
 using LicCommon = Agilent.SA.LicenseCommonInterfaces;
-using Licenses;
 
 namespace Agilent.SA.LicenseHandler
 {
@@ -29,6 +28,7 @@ namespace Agilent.SA.LicenseHandler
 		private uint m_latestChallengeCode;		// Challenge code passed to the FE client 
 		private DateTime m_latestChallengeCodeTime;
 		private bool m_disposed;
+		private static TraceSwitch DebugSwitch { get { return LicenseHandler.DebugSwitch; } }
 
 		#region timer
 		private const int LicenseCheckInterval = 60000;		// Timer refresh value 
@@ -491,7 +491,7 @@ namespace Agilent.SA.LicenseHandler
 			physicalLicense.LicenseKey = "Agilent Service Authorized";
 			// A license that is not checked out reports Owned. Any other checkout state reports
 			// CheckedOut.
-			physicalLicense.State = licInfo.GetCheckoutState() == PhysLicCheckoutState.Free ?
+			physicalLicense.State = licInfo.GetCheckoutState() == PhysLicCheckoutState.notCheckedOut ?
 									PhysicalLicenseState.Owned 
 									: PhysicalLicenseState.CheckedOut;
 			FireNotification(physicalLicense, PhysicalLicenseEventType.Authorized); // just added a friendly license
