@@ -925,7 +925,7 @@ namespace Agilent.SA.LicenseHandler
                             }
                         }
                     }
-                    else if (lb < m_uninstalledPhysicalLicenses.Count)
+                    else if (lb > 0)
                     {
                         if (lb > 0)
                         {
