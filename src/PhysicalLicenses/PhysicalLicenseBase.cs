@@ -54,7 +54,7 @@ namespace Agilent.SA.PhysicalLicenses
 
         public bool IsLicenseBundle
         {
-            get { return BundledLicenses != null; }
+            get { return _definition.IsLicenseBundle; }
         }
 
         public bool IsModelBasedBundle
