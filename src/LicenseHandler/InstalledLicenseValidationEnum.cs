@@ -8,7 +8,12 @@ namespace Agilent.SA.LicenseHandler
         /// <summary>
         /// The license validity has not been determined
         /// </summary>
-        Uninitialized = 0,
+        ValidityUnknown = 0,
+
+        /// <summary>
+        /// Not validated yet: the validity has not been determined (same state as ValidityUnknown)
+        /// </summary>
+        Uninitialized = ValidityUnknown,
 
         /// <summary>
         /// The license is valid.

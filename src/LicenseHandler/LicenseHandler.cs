@@ -3234,7 +3234,7 @@ namespace Agilent.SA.LicenseHandler
 
             public bool HasBeenValidated
             {
-                get { return _installedLicense == null || _installedLicense.ValidationState != InstalledLicenseValidationEnum.Uninitialized; }
+                get { return _installedLicense == null || _installedLicense.ValidationState != InstalledLicenseValidationEnum.ValidityUnknown; }
             }
 
             public CustomerLicenseInfo(InstalledLicense alpLicense, string modelNum)
