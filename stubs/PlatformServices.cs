@@ -1,6 +1,7 @@
 // Stand-in for the instrument's platform services (event-log publisher and the other system
 // helpers the program calls). It does their work on this machine: messages go to Trace and, where
-// the platform allows, to the event log.
+// the platform allows, to the event log. PowerManagement never reboots or shuts this machine down:
+// it reports what it was asked to do.
 using System;
 using System.Diagnostics;
 
@@ -214,6 +215,29 @@ namespace Agilent.SA.Utils
     }
 
     /// <summary>
+    /// Ends the running signal analyzer application
+    /// </summary>
+    public class TermXsa
+    {
+        private const string XsaProcessName = "Agilent.SA.xSA";
+
+        /// <summary>
+        /// Asks every analyzer process to close and, if waitForExit, blocks until each has exited
+        /// </summary>
+        public TermXsa(bool waitForExit)
+        {
+            foreach (Process process in Process.GetProcessesByName(XsaProcessName))
+            {
+                process.CloseMainWindow();
+                if (waitForExit)
+                {
+                    process.WaitForExit();
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// Version and description of an assembly
     /// </summary>
     public static class AssemblyUtil
@@ -228,6 +252,47 @@ namespace Agilent.SA.Utils
         {
             AssemblyDescriptionAttribute description = (AssemblyDescriptionAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyDescriptionAttribute));
             return description != null ? description.Description : string.Empty;
+        }
+    }
+}
+
+namespace Keysight.SA.Ccl.SystemManagement
+{
+    /// <summary>
+    /// Processes of this machine
+    /// </summary>
+    public static class ProcessControl
+    {
+        /// <summary>
+        /// True when a process of that name (".exe" optional) runs
+        /// </summary>
+        public static bool IsProcessRunning(string processName)
+        {
+            string name = processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? processName.Substring(0, processName.Length - 4) : processName;
+            return Process.GetProcessesByName(name).Length > 0;
+        }
+    }
+
+    /// <summary>
+    /// Reboot and shutdown of the instrument: reported to the console and Trace, never performed
+    /// </summary>
+    public static class PowerManagement
+    {
+        public static void RebootSystem(bool forceAppClose)
+        {
+            Report("reboot", forceAppClose);
+        }
+
+        public static void ShutdownSystem(bool forceAppClose)
+        {
+            Report("shutdown", forceAppClose);
+        }
+
+        private static void Report(string action, bool forceAppClose)
+        {
+            string message = string.Format("PowerManagement: {0} requested (force application close: {1}); not performed on this machine.", action, forceAppClose);
+            Console.WriteLine(message);
+            Trace.WriteLine(message);
         }
     }
 }

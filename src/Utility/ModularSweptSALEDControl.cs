@@ -1,6 +1,4 @@
 using System;
-using Agilent.Sa.Physics.Tune;
-using Agilent.Sa.SystemApplication;
 using Agilent.Sa.SystemBase;
 using Keysight.SA.InstConfInterfaces;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Agilent.Physics;
 using Agilent.ModularInstruments.TRxModule.Security.SecureStorage;
-using Agilent.Sa.SystemApplication;
 using Agilent.Sa.SystemBase;
 using Keysight.SA.InstConfInterfaces;
 

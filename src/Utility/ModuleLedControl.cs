@@ -1,9 +1,7 @@
 using System;
 using System.Management;
 
-using Agilent.Sa.Psp.GraphControlBase;
 using Agilent.Sa.SystemBase;
-using Agilent.SA.Instrument.Shared;
 using Agilent.SA.SystemApplication;
 using Keysight.SA.InstConfInterfaces;
 

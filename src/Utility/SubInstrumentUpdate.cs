@@ -9,17 +9,13 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Agilent.Physics;
-using Agilent.SA.Shared;
 using Agilent.SA.SystemInternal;
 using Agilent.Sa.SystemBase;
 using Agilent.Sa.Utility;
 using Agilent.SAPhysics.AssemblyUpdate;
-using Agilent.SAPhysics.Interfaces1;
 using Keysight.SA.InstConfInterfaces;
 using Xsa.InstConfiguration;
-using SubInstrumentUpdateServerNS;
 
-using AssemblyInterfaces = Agilent.SAPhysics.Interfaces1;
 
 /// <summary>
 /// Counters shared by every SubInstrumentUpdate through the static m_statsData, so they total over
@@ -70,7 +66,7 @@ namespace Agilent.SA.Utility
         private bool m_updateError = false;
         private string m_updateErrorMsg = "";
 
-        internal static UpdateFpgaStatsData m_statsData = new UpdateFpgaStatsData();
+        internal static global::UpdateFpgaStatsData m_statsData = new global::UpdateFpgaStatsData();
         private static object _stateLock = new object();
         private Random _randomGenerator = new Random();
 

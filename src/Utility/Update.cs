@@ -7,7 +7,6 @@ namespace Agilent.SA.Utility
     using Agilent.SA.LicenseHandlerInterfaces;
     using Agilent.SA.LogicalLicenses;
     using Agilent.SA.SystemInternal;
-    using Agilent.SA.Types;
     using Agilent.SA.Utils;
     using Keysight.SA.Ccl.SystemManagement;
     using Keysight.SA.InstConfInterfaces;
