@@ -846,7 +846,16 @@ namespace Xsa.InstConfiguration
             string path = RootPath + key + (string.IsNullOrEmpty(subKey) ? string.Empty : @"\" + subKey);
             using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey(path))
             {
-                regKey.SetValue(valueName, value == null ? string.Empty : (object)value, isExpandString ? RegistryValueKind.ExpandString : RegistryValueKind.Unknown);
+                object data = value == null ? string.Empty : (object)value;
+                if (isExpandString)
+                {
+                    regKey.SetValue(valueName, data, RegistryValueKind.ExpandString);
+                }
+                else
+                {
+                    // the kind follows the value's type (Mono's registry takes no Unknown kind)
+                    regKey.SetValue(valueName, data);
+                }
             }
         }
     }
