@@ -636,7 +636,7 @@ namespace Agilent.SA.Utility
 
                 WriteLineToLogFile("Error - ParseUpdateFiles: No valid FPGA files found.");
                 MessageLogger.Instance.PublishData("ParseUpdateFiles: No valid FPGA files found." + Update.LogFileRef, EventLogEntryType.Error);
-                ReportStatusDetail("File(s) not specified. See usage below.");
+                ReportStatusDetail("No valid FPGA files found. See usage below.");
                 ShowUsage();
                 return -1;
             }
@@ -1222,7 +1222,7 @@ namespace Agilent.SA.Utility
                     }
                 }
             }
-            else
+            else if (m_flagFile)
             {
                 if (File.Exists(m_flagFileName))
                 {
