@@ -36,7 +36,7 @@ namespace UpdateFPGA.Tests
   </TargetDevice>
 </UpdateFPGA>";
 
-        private static HWAssembly Assembly(string hwId, string description)
+        internal static HWAssembly Assembly(string hwId, string description)
         {
             HWAssembly hwa = new HWAssembly();
             hwa._targetHWIdRev = hwId;

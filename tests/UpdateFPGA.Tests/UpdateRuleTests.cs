@@ -35,14 +35,6 @@ namespace UpdateFPGA.Tests
             _dir.Dispose();
         }
 
-        private static HWAssembly Assembly(string hwId, string description)
-        {
-            HWAssembly hwa = new HWAssembly();
-            hwa._targetHWIdRev = hwId;
-            hwa._targetDescription = description;
-            return hwa;
-        }
-
         [Theory]
         [InlineData(FpgaCapability.None, "plain.xsvf")]                           // the first exact match ends the search
         [InlineData(FpgaCapability.Open_ODC, "odc.xsvf")]                        // a later, better match replaces the first
@@ -58,8 +50,8 @@ namespace UpdateFPGA.Tests
             }
             _dir.Write("index.xml", "<UpdateFPGA>" + entries + "</UpdateFPGA>");
             FpgaFileIndex index = new FpgaFileIndex(_dir.Path, _update);
-            HWAssembly fec = Assembly("0041.01", "Front End Controller");
-            HWAssembly lo = Assembly("0029.04", "LO Synthesizer");
+            HWAssembly fec = FpgaFileIndexTests.Assembly("0041.01", "Front End Controller");
+            HWAssembly lo = FpgaFileIndexTests.Assembly("0029.04", "LO Synthesizer");
             FpgaAssemblyEntryList list = new FpgaAssemblyEntryList(_update);
 
             int result = ((IUpdateFPGAUtils)_update).MatchAssemblyToFpgaBitFile(index, new List<HWAssembly> { fec, lo }, list, desired);
