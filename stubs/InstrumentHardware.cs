@@ -355,10 +355,7 @@ namespace Agilent.SAPhysics.AssemblyUpdate
                     {
                         error = _instrument.Update(target, dataFileName);
                     }
-                    if (error != null)
-                    {
-                        result.ResultInformation = new object[] { error };
-                    }
+                    result.ResultInformation = error == null ? new object[0] : new object[] { error };
                 }
                 catch (Exception ex)
                 {
