@@ -137,7 +137,11 @@ namespace UpdateFPGA.Tests
             user.Start();
             try
             {
-                typeof(Update).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
+                // Main runs on a thread of its own, as in its process: window messages it leaves queued die with it
+                Thread main = new Thread(() => typeof(Update).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args }));
+                main.SetApartmentState(ApartmentState.STA);
+                main.Start();
+                main.Join();
             }
             finally
             {
