@@ -853,6 +853,7 @@ namespace Xsa.InstConfiguration
                 }
                 else
                 {
+                    // the kind follows the value's type (Mono's registry takes no Unknown kind)
                     regKey.SetValue(valueName, data);
                 }
             }

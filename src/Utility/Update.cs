@@ -7,7 +7,6 @@ namespace Agilent.SA.Utility
     using Agilent.SA.LicenseHandlerInterfaces;
     using Agilent.SA.LogicalLicenses;
     using Agilent.SA.SystemInternal;
-    using Agilent.SA.Types;
     using Agilent.SA.Utils;
     using Keysight.SA.Ccl.SystemManagement;
     using Keysight.SA.InstConfInterfaces;
@@ -637,7 +636,7 @@ namespace Agilent.SA.Utility
 
                 WriteLineToLogFile("Error - ParseUpdateFiles: No valid FPGA files found.");
                 MessageLogger.Instance.PublishData("ParseUpdateFiles: No valid FPGA files found." + Update.LogFileRef, EventLogEntryType.Error);
-                ReportStatusDetail("File(s) not specified. See usage below.");
+                ReportStatusDetail("No valid FPGA files found. See usage below.");
                 ShowUsage();
                 return -1;
             }
@@ -1223,7 +1222,7 @@ namespace Agilent.SA.Utility
                     }
                 }
             }
-            else
+            else if (m_flagFile)
             {
                 if (File.Exists(m_flagFileName))
                 {
