@@ -4,7 +4,7 @@
 // its LED is given and reports it to Trace.
 using System.Collections.Generic;
 using System.Diagnostics;
-using Agilent.SA.InstInterfaces;
+using Xsa.InstConfiguration;
 using Keysight.SA.InstConfInterfaces;
 
 namespace Module.Control
@@ -69,7 +69,7 @@ namespace Module.Control
                 if (_instance == null)
                 {
                     List<ILedControlModule> modules = new List<ILedControlModule>();
-                    IxSAConfiguration config = InstrumentServiceProvider.GetService<IxSAConfiguration>();
+                    IxSAConfiguration config = xSAConfigMaintenance.GetReadOnlyInterface();
                     if (config != null)
                     {
                         foreach (string name in config.GetEnabledConfigurationNames(config.PhysicsImplementation))

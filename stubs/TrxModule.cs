@@ -4,7 +4,7 @@
 // reports it to Trace.
 using System.Collections.Generic;
 using System.Diagnostics;
-using Agilent.SA.InstInterfaces;
+using Xsa.InstConfiguration;
 using Keysight.SA.InstConfInterfaces;
 
 namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
@@ -53,7 +53,7 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         {
             if (_modules == null)
             {
-                IxSAConfiguration config = InstrumentServiceProvider.GetService<IxSAConfiguration>();
+                IxSAConfiguration config = xSAConfigMaintenance.GetReadOnlyInterface();
                 List<Transceiver> modules = new List<Transceiver>();
                 if (config != null)
                 {
