@@ -95,7 +95,7 @@ namespace UpdateFPGA.Tests
             Assert.Equal("MY55001234", SystemInfo.SerialNumber);
             Assert.Equal("MY55001234", SystemInfo.ScpiSerialNumber);
             Assert.True(SystemInfo.UsesSerialNumber);
-            Assert.False(SystemInfo.IsSecureStorageInitialized);
+            Assert.True(SystemInfo.IsSecureStorageInitialized);
             Assert.Equal("A.23.10", SystemInfo.FirmwareLevel);
             // no manufacturing model in secure storage or the registry: the default is seeded
             Assert.Equal("EXA.RF.01", SystemInfo.MfgModel);

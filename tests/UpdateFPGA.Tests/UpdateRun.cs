@@ -58,6 +58,8 @@ namespace UpdateFPGA.Tests
                 process.SetAttribute("PhysicsPath", Dir.Path);
             }
             doc.DocumentElement.SetAttribute("PhysicsImplementation", platform);
+            // no licence service runs here: its wait is skipped unless a test turns it on
+            doc.DocumentElement.SetAttribute("SecureStorageInitialized", "false");
             foreach (string attribute in instrument)
             {
                 string[] nameValue = attribute.Split(new[] { '=' }, 2);
