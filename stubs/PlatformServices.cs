@@ -176,15 +176,7 @@ namespace Agilent.SA.Utils
         /// </summary>
         public static string FindFolderInProgramFiles(string folder)
         {
-            foreach (string root in ProgramFilesFolders())
-            {
-                string path = Path.Combine(root, folder.TrimStart('\\'));
-                if (Directory.Exists(path))
-                {
-                    return path;
-                }
-            }
-            return null;
+            return FindInProgramFiles(folder, Directory.Exists);
         }
 
         /// <summary>
@@ -192,10 +184,15 @@ namespace Agilent.SA.Utils
         /// </summary>
         public static string FindFileInProgramFiles(string file)
         {
+            return FindInProgramFiles(file, File.Exists);
+        }
+
+        private static string FindInProgramFiles(string relativePath, Func<string, bool> exists)
+        {
             foreach (string root in ProgramFilesFolders())
             {
-                string path = Path.Combine(root, file.TrimStart('\\'));
-                if (File.Exists(path))
+                string path = Path.Combine(root, relativePath.TrimStart('\\'));
+                if (exists(path))
                 {
                     return path;
                 }
