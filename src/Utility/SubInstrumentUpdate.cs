@@ -107,11 +107,13 @@ namespace Agilent.SA.Utility
             CleanUpPhysics();
         }
         /// <summary>
-        /// Returns -1 if any step throws and 0 otherwise. UpgradeHWStatus runs only when no step
-        /// threw. In QueryOnly mode the run stops after the query.
+        /// Returns -1 if any step throws or an assembly fails to update, and 0 otherwise.
+        /// UpgradeHWStatus runs only when no step threw. In QueryOnly mode the run stops after the
+        /// query.
         /// </summary>
         public int DoUpdate()
         {
+            int updateResult = 0;
             try
             {
                 if (this.m_xsaProcConfig == null)
@@ -156,7 +158,7 @@ namespace Agilent.SA.Utility
                         throw new Exception("Error - can't find fpga bit files");
                     }
 
-                    DoAssemblyUpdateRequest();
+                    updateResult = DoAssemblyUpdateRequest();
                 }
             }
             catch (Exception e)
@@ -167,7 +169,7 @@ namespace Agilent.SA.Utility
 
             UpgradeHWStatus();
 
-            return 0;
+            return updateResult;
         }
 
         #region Methods - AssemblyUpdateRequest
@@ -485,7 +487,7 @@ namespace Agilent.SA.Utility
                         m_updateFPGAUtils.ReportFailureActions(hwAssm);
                         retVal = -1;
                         // The loop moves on to the remaining targets after a double failure. The
-                        // -1 only marks the result.
+                        // -1 marks the result.
                         continue;
                     }
                 }

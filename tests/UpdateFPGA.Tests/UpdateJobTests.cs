@@ -84,6 +84,7 @@ namespace UpdateFPGA.Tests
 
                 run.Run("-f", fec, lo, "-rboc", "-rs");
 
+                Assert.Equal(-1, run.ExitCode);
                 Assert.Equal(2, run.Log.Split(new[] { "Fail - LO Synthesizer update failed. Error: Data file" }, StringSplitOptions.None).Length - 1);
                 Assert.Contains("LO Synthesizer updated retry failed.", run.Console);
                 Assert.Contains("MessageBoxForm: Update FPGA Error", run.Windows);
