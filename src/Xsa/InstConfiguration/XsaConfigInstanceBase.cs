@@ -56,7 +56,7 @@ namespace Xsa.InstConfiguration
         static XsaConfigInstanceBase()
         {
             // verify the setup is ok
-            if (MaintenanceSetup.ChallengeCodeInstSetupDone)
+            if (!MaintenanceSetup.ChallengeCodeInstSetupDone)
             {
                 RegAndConfigHelper.ReportDebugStatus("Interface Setup", "Setup is out of order");
             }
