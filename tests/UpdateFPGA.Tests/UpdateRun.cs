@@ -190,6 +190,11 @@ namespace UpdateFPGA.Tests
                     // the program's window loop may end meanwhile, so wait only a while for it
                     form.BeginInvoke(new Action(() =>
                     {
+                        // a look queued before the window closed would find it emptied
+                        if (form.IsDisposed || !form.Visible)
+                        {
+                            return;
+                        }
                         _windows[form] = form.GetType().Name + ": " + TextOf(form);
                         if (form.GetType().Name == "MessageBoxForm" || (form is UpdateStatusForm && form.ControlBox))
                         {
