@@ -63,14 +63,7 @@ namespace UpdateFPGA.Tests
         {
             using (UpdateRun run = new UpdateRun(UpdateRun.SampleAssemblies, "PhysicsServer", "SecureStorageInitialized=true"))
             {
-                string entries = string.Empty;
-                foreach (string[] entry in new[] { new[] { "aio.xsvf", "AIO", "01.02.03.04" }, new[] { "odc.xsvf", "Open_ODC", "01.02.03.05" } })
-                {
-                    run.Dir.Write(entry[0], "rev=" + entry[2]);
-                    entries += "<TargetDevice><HardwareID>0041.01</HardwareID><AssemblyName>Front End Controller</AssemblyName><CodeRevision>" + entry[2] +
-                               "</CodeRevision><CodeFile>" + entry[0] + "</CodeFile><FpgaCapability>" + entry[1] + "</FpgaCapability></TargetDevice>";
-                }
-                run.Dir.Write("index.xml", "<UpdateFPGA>" + entries + "</UpdateFPGA>");
+                UpdateRuleTests.WriteFrontEndIndex(run.Dir, new[] { "aio.xsvf", "AIO", "01.02.03.04" }, new[] { "odc.xsvf", "Open_ODC", "01.02.03.05" });
 
                 run.Run("-d", run.Dir.Path, "-als", "0.05");
 

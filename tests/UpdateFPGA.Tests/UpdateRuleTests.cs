@@ -35,20 +35,28 @@ namespace UpdateFPGA.Tests
             _dir.Dispose();
         }
 
+        /// <summary>
+        /// An index XML of Front End Controller entries { file, capability, revision }, and their files
+        /// </summary>
+        internal static void WriteFrontEndIndex(TempFolder dir, params string[][] entries)
+        {
+            string devices = string.Empty;
+            foreach (string[] entry in entries)
+            {
+                dir.Write(entry[0], "rev=" + entry[2]);
+                devices += "<TargetDevice><HardwareID>0041.01</HardwareID><AssemblyName>Front End Controller</AssemblyName><CodeRevision>" + entry[2] +
+                           "</CodeRevision><CodeFile>" + entry[0] + "</CodeFile><FpgaCapability>" + entry[1] + "</FpgaCapability></TargetDevice>";
+            }
+            dir.Write("index.xml", "<UpdateFPGA>" + devices + "</UpdateFPGA>");
+        }
+
         [Theory]
         [InlineData(FpgaCapability.None, "plain.xsvf")]                           // the first exact match ends the search
         [InlineData(FpgaCapability.Open_ODC, "odc.xsvf")]                        // a later, better match replaces the first
         [InlineData(FpgaCapability.AIO | FpgaCapability.Open_ODC, "aio.xsvf")]  // of equal matches the earlier stays
         public void EachAssemblyGetsTheFileWithTheBestCapabilityMatch(FpgaCapability desired, string chosen)
         {
-            string entries = string.Empty;
-            foreach (string[] entry in new[] { new[] { "plain.xsvf", "" }, new[] { "aio.xsvf", "AIO" }, new[] { "odc.xsvf", "Open_ODC" } })
-            {
-                _dir.Write(entry[0], "data");
-                entries += "<TargetDevice><HardwareID>0041.01</HardwareID><AssemblyName>Front End Controller</AssemblyName><CodeRevision>1.2.3.4</CodeRevision>" +
-                           "<CodeFile>" + entry[0] + "</CodeFile><FpgaCapability>" + entry[1] + "</FpgaCapability></TargetDevice>";
-            }
-            _dir.Write("index.xml", "<UpdateFPGA>" + entries + "</UpdateFPGA>");
+            WriteFrontEndIndex(_dir, new[] { "plain.xsvf", "", "1.2.3.4" }, new[] { "aio.xsvf", "AIO", "1.2.3.4" }, new[] { "odc.xsvf", "Open_ODC", "1.2.3.4" });
             FpgaFileIndex index = new FpgaFileIndex(_dir.Path, _update);
             HWAssembly fec = FpgaFileIndexTests.Assembly("0041.01", "Front End Controller");
             HWAssembly lo = FpgaFileIndexTests.Assembly("0029.04", "LO Synthesizer");
