@@ -188,7 +188,7 @@ namespace UpdateFPGA.Tests
                 run.Dir.Write(FlagFile, string.Empty);
 
                 run.Run("-rs", "-q");
-                Assert.Contains("LaunchXSA not found", run.Trace);
+                Assert.Contains("Restarting Signal Analyzer.", run.Console);
                 // without -flagfile the flag file is left as it is
                 Assert.True(File.Exists(Path.Combine(run.Dir.Path, FlagFile)));
 

@@ -20,8 +20,8 @@ namespace UpdateFPGA.Tests
     /// Runs UpdateFPGA's Main in this process on a simulated instrument of its own: a copy of the sample
     /// configuration whose process configurations point at a temp folder holding SimulatedInstrument.xml,
     /// and a platform written to InstalledConfig.xml beside the exe (restored, or removed from a shadow
-    /// copy, afterwards). A "user" closes the windows that
-    /// wait for one; the console, Trace, log file and the text of every window seen are kept.
+    /// copy, afterwards), with the launcher stand-in LaunchXSA.exe beside it too. A "user" closes the
+    /// windows that wait for one; the console, Trace, log file and the text of every window seen are kept.
     /// </summary>
     internal sealed class UpdateRun : IDisposable
     {
@@ -31,6 +31,7 @@ namespace UpdateFPGA.Tests
             "<Assembly Description='Digital IF' HardwareId='0034.03' Revision='02.00.00.07' Specifier='0:3' />";
 
         private static readonly string InstalledConfig = Path.Combine(Path.GetDirectoryName(typeof(Update).Assembly.Location), "InstalledConfig.xml");
+        private static readonly string Launcher = Path.Combine(Path.GetDirectoryName(typeof(Update).Assembly.Location), "LaunchXSA.exe");
 
         public readonly TempFolder Dir = new TempFolder();
         public readonly string ConfigFile;
@@ -116,6 +117,11 @@ namespace UpdateFPGA.Tests
             typeof(SystemInfo).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             typeof(ModuleLedControl).GetField("m_LedControl", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
+            if (!File.Exists(Launcher))
+            {
+                // built into the test output folder, of which the exe may be a shadow copy
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LaunchXSA.exe"), Launcher);
+            }
             string savedInstalledConfig = File.Exists(InstalledConfig) ? File.ReadAllText(InstalledConfig) : null;
             File.WriteAllText(InstalledConfig, "<InstalledConfig><PhysicsImpl>" + _platform + "</PhysicsImpl></InstalledConfig>");
             string savedDirectory = Directory.GetCurrentDirectory();
