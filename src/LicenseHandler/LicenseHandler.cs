@@ -1686,7 +1686,8 @@ namespace Agilent.SA.LicenseHandler
                                                     LicenseSourceEnum.Bundle,
                                                     feature,
                                                     option,
-                                                    enabledBy);
+                                                    enabledBy,
+                                                    version);
                     licenses.Add(hwKey, info);
                 }
             }

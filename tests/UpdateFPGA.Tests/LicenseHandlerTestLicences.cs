@@ -13,7 +13,7 @@ using Agilent.SA.PhysicalLicenses;
 namespace UpdateFPGA.Tests
 {
     /// <summary>
-    /// The model's factory: the model bundle, which enables four hardware options, and definitions.
+    /// The model's factory: the model bundle, which enables five hardware options, and definitions.
     /// </summary>
     public class TestModelLicenceFactory : PhysicalLicenseFactoryBase, IModelPhysicalLicenseFactory
     {
@@ -30,6 +30,7 @@ namespace UpdateFPGA.Tests
                         new PhysicalLicenseBundleEntryInfo("N9030B-P03", "1.000", from),
                         new PhysicalLicenseBundleEntryInfo("N9030B-B40", "1.000", from),
                         new PhysicalLicenseBundleEntryInfo("N9030B-B10", "1.000", from),
+                        new PhysicalLicenseBundleEntryInfo("N9030B-W47", "2.000", from),
                     }),
                     new PhysicalLicenseCreationInfo("N9030B-B25", "1.000", "Analysis bandwidth, 25 MHz"),
                     new PhysicalLicenseCreationInfo("N9030B-P03", "1.000"),

@@ -158,7 +158,8 @@ namespace UpdateFPGA.Tests
             Assert.Throws<KeyNotFoundException>(() => _handler.GetPhysicalLicenseState(Fp2));
             Assert.Equal(B25, _handler.GetPhysicalLicenseInfo(B25).Key);
             Assert.Contains("N9030B-P03,1.000,Enabled by N9030B", _handler.GetInstalledPhysicalLicenseList(true));
-            Assert.Equal("B10,B25,B40,P03", _handler.GetHardwareOptionList(true));
+            Assert.Contains("N9030B-W47,2.000,Enabled by N9030B", _handler.GetInstalledPhysicalLicenseList(true));
+            Assert.Equal("B10,B25,B40,P03,W47", _handler.GetHardwareOptionList(true));
             Assert.Equal(AgilentLicenseProvider.HostId, _handler.GetHostId());
             Assert.Equal("N9030B", _handler.GetModelNumber());
             Assert.Equal("Bandwidth 25 MHz", _handler.GetDescription("n9030b-b25"));
@@ -179,7 +180,7 @@ namespace UpdateFPGA.Tests
             PhysicalLicenseKey b40 = new PhysicalLicenseKey("N9030B-B40", "1.000");
             PhysicalLicenseKey b10 = new PhysicalLicenseKey("N9030B-B10", "1.000");
 
-            Assert.Equal("B10,B25,B40,P03", _handler.GetHardwareOptionList(true));
+            Assert.Equal("B10,B25,B40,P03,W47", _handler.GetHardwareOptionList(true));
             Assert.Equal(string.Empty, _handler.GetHardwareOptionList(false));
             Assert.DoesNotContain(b40, _handler.GetPhysicalLicenseList());
 
