@@ -37,12 +37,7 @@ namespace Agilent.Physics
     {
         public ConstructionSpecifier(ushort chassis, ushort slot)
         {
-            Chassis = chassis;
-            Slot = slot;
         }
-
-        public ushort Chassis { get; private set; }
-        public ushort Slot { get; private set; }
     }
 
     /// <summary>

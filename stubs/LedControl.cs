@@ -1,7 +1,7 @@
 // Stand-in for the modular LED control library (LedControl.dll) of the physics layer, a device.
 // Its modules are the enabled process configurations of the instrument configuration loaded when
-// it is first asked for (in order, at their bus and device numbers); each module keeps every state
-// its LED is given and reports it to Trace.
+// it is first asked for (in order, at their bus and device numbers); each module reports every state
+// its LED is given to Trace.
 using System.Collections.Generic;
 using System.Diagnostics;
 using Xsa.InstConfiguration;
@@ -38,14 +38,8 @@ namespace Module.Control
         public int Bus { get; private set; }
         public int Device { get; private set; }
 
-        /// <summary>
-        /// Every state the LED was given, oldest first
-        /// </summary>
-        public List<LedStatus> States { get; } = new List<LedStatus>();
-
         public void LedBlink(LedStatus status)
         {
-            States.Add(status);
             Trace.WriteLine(string.Format("Module {0} (bus {1}, device {2}) LED: {3}", Index, Bus, Device, status), "LedControl");
         }
     }

@@ -1,7 +1,7 @@
 // Stand-in for the TRx module library (module identity and LED), a device. The transceivers are
 // the enabled process configurations with a host id (model and serial number) in the instrument
-// configuration loaded when they are first asked for; each keeps every LED state it is given and
-// reports it to Trace.
+// configuration loaded when they are first asked for; each reports every LED state it is given to
+// Trace.
 using System.Collections.Generic;
 using System.Diagnostics;
 using Xsa.InstConfiguration;
@@ -30,14 +30,8 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         public string ModelNumber { get; private set; }
         public string SerialNumber { get; private set; }
 
-        /// <summary>
-        /// Every LED state (a TRxLEDstatus value) the module was given, oldest first
-        /// </summary>
-        public List<int> LedStates { get; } = new List<int>();
-
         public void SetLEDStatus(int status)
         {
-            LedStates.Add(status);
             Trace.WriteLine(string.Format("TRx {0} {1} LED: {2}", ModelNumber, SerialNumber, (TRxLEDstatus)status), "TRxModule");
         }
     }

@@ -47,14 +47,6 @@ namespace Agilent.SA.LogicalLicenses
             get { return _dependentLicenses; }
         }
 
-        /// <summary>
-        /// The license handler found by <see cref="Initialize"/>
-        /// </summary>
-        protected ILicenseHandler LicenseHandler
-        {
-            get { return _licenseHandler; }
-        }
-
         public event EventHandler Changed;
 
         #endregion

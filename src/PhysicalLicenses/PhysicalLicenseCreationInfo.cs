@@ -50,8 +50,6 @@ namespace Agilent.SA.PhysicalLicenses
             Feature = feature;
             Version = version;
             Description = description ?? string.Empty;
-            EnablesUi = enablesUi;
-            OperatingSystem = os;
             BundledLicenses = bundledLicenses == null ? null : bundledLicenses.OrderBy(entry => entry).ToList();
         }
 
@@ -63,8 +61,6 @@ namespace Agilent.SA.PhysicalLicenses
         public string Feature { get; private set; }
         public string Version { get; private set; }
         public string Description { get; private set; }
-        public EnablesUiType EnablesUi { get; private set; }
-        public PhysicalLicenseOS OperatingSystem { get; private set; }
 
         /// <summary>
         /// The licenses the bundle enables, in increasing versions; null when this is no bundle

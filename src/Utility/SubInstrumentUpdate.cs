@@ -16,7 +16,6 @@ using Agilent.SAPhysics.AssemblyUpdate;
 using Keysight.SA.InstConfInterfaces;
 using Xsa.InstConfiguration;
 
-
 /// <summary>
 /// Counters shared by every SubInstrumentUpdate through the static m_statsData, so they total over
 /// all process configurations. The counts and the size are changed with Interlocked; the summed

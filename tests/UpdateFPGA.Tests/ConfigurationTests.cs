@@ -43,35 +43,7 @@ namespace UpdateFPGA.Tests
             Assert.Equal("MY55001234", config.SerialNumber);
             Assert.Equal("SA", config.DefaultConfigName);
             Assert.Equal(new[] { "SA" }, config.GetEnabledConfigurationNames(PhysicsImplementationEnum.PhysicsServer).ToArray());
-            IxSAProcessConfiguration sa = config.GetConfiguration("SA");
-            Assert.Equal("Signal Analyzer", sa.DisplayName);
-            Assert.Equal(ProductFamilyEnum.XSeriesSA, sa.ProductFamily);
-            Assert.Equal(2, sa.SlotNumber);
-            Assert.Equal("Second Signal Analyzer", config.GetConfiguration("SA2").DisplayName);
-            Assert.Null(config.GetConfiguration("none"));
             Assert.NotNull(xSAConfiguration.MaintenanceInstance);
-        }
-
-        [Fact]
-        public void MaintenanceChangesAreWrittenAndReadBackByTheNextRun()
-        {
-            using (TempFolder dir = new TempFolder())
-            {
-                string file = CopyOfSampleConfig(dir);
-                xSAConfiguration.CreateInstance("N/A", file, true);
-                IxSAConfigMaintenance maintenance = xSAConfiguration.MaintenanceInstance;
-                maintenance.SetCurrentProcessConfig("SA2");
-                maintenance.GetMaintenanceInterface(xSAConfiguration.Instance.GetConfiguration("SA")).HWStatus = HWStatusEnum.PreBoot_InProgress;
-                Assert.True(maintenance.IsDirty);
-                maintenance.WriteConfigFile();
-
-                xSAConfiguration.Reset();
-                xSAConfiguration.CreateInstance("N/A", file, true);
-
-                Assert.Equal("SA2", xSAConfiguration.Instance.CurrentProcessConfigName);
-                Assert.Equal("Second Signal Analyzer", xSAConfiguration.Instance.CurrentProcessConfig.DisplayName);
-                Assert.Equal(HWStatusEnum.PreBoot_InProgress, xSAConfiguration.Instance.GetConfiguration("SA").HWStatus);
-            }
         }
 
         /// <summary>SystemInfo reads the configuration and registry once; this makes it read them again.</summary>

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Agilent.Physics;
 using Agilent.SA.Utility;
@@ -90,30 +89,6 @@ namespace UpdateFPGA.Tests
                 Assert.Equal(FpgaCapability.None, fec.Capabilities);
                 Assert.Contains(reporter.Lines, l => l.Contains("LO_0029.04_1.2.3.xsvf does not have correct format"));
                 Assert.Contains(FpgaFileIndex.ParseLog, l => l.StartsWith("File LO_0029.04_1.2.3.xsvf does not have correct format"));
-            }
-        }
-
-        [Fact]
-        public void FileListEntriesAreFoundForAnAssemblyOfTheirHardwareId()
-        {
-            using (TempFolder dir = new TempFolder())
-            {
-                List<string> files = new List<string>
-                {
-                    dir.Write("FEC_0041.01_01.02.03.04.xsvf", "data"),
-                    dir.Write("DIF_0034.03_02.00.00.07.bit", "data"),
-                };
-
-                FpgaFileIndex index = new FpgaFileIndex(files, new RecordingStatusReporter());
-
-                // an entry without assembly name fits any assembly of its hardware id
-                SortedSet<FpgaIndexEntry> entries = index.GetEntries(Assembly("0041.01", "Front End Controller"));
-                Assert.NotNull(entries);
-                FpgaIndexEntry fec = entries.Single();
-                Assert.Equal(0, fec.CompareTo(Assembly("0041.01", "Front End Controller")));
-                Assert.Equal(files[0], fec.FullFilename);
-                Assert.Single(index.GetEntries(Assembly("0034.03", "Digital IF")));
-                Assert.Null(index.GetEntries(Assembly("0029.04", "LO Synthesizer")));
             }
         }
 

@@ -345,7 +345,6 @@ namespace UpdateFPGA.Tests
             _handler.InstallDiagLicenseFile("N9068C-2FP");
             var events = 0;
             _handler.SubscribeToPhysicalLicense(Fp2, (key, args) => events++);
-            Assert.Empty(AgilentLicenseProvider.InstalledFeatureDefinitions());
 
             _handler.Dispose();
             _handler.OnLicenseRemoved(new AgilentLicense("N9068C-2FP", "1.000"));

@@ -1,3 +1,7 @@
+// Stand-in for the modular instrument's module licence manager, which reads the licences held in
+// the secure storage of a hardware module (a device). This controller has no module connection, so
+// no module storage can be read: the module's storage is reported as not initialized and holds no
+// licences.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -7,37 +11,22 @@ using Agilent.SA.LicenseHandlerInterfaces;
 namespace Agilent.SA.LicenseHandler
 {
     /// <summary>
-    /// Where the modular-instrument license code reports errors and traces
+    /// Where the modular-instrument license code traces
     /// </summary>
     internal static class ModularSAReporting
     {
-        private static Action<string, Exception> _publishException;
         private static TraceSwitch _debugSwitch = new TraceSwitch("ModularSA", "Modular license manager");
-        private static Action<string, EventLogEntryType> _publishData;
 
         /// <summary>
-        /// Sets the exception publisher, the trace switch and, optionally, the message publisher
+        /// Sets the trace switch; this stand-in has no errors to publish
         /// </summary>
         public static void Setup(Action<string, Exception> publishException, TraceSwitch debugSwitch, Action<string, EventLogEntryType> publishData)
         {
-            _publishException = publishException;
             _debugSwitch = debugSwitch ?? _debugSwitch;
-            _publishData = publishData;
         }
 
-        /// <summary>
-        /// Publishes an exception, or a message of the given type (traced as well)
-        /// </summary>
-        public static void Report(string message, EventLogEntryType type, Exception ex = null)
+        public static void Report(string message)
         {
-            if (ex != null && _publishException != null)
-            {
-                _publishException(message, ex);
-            }
-            else if (_publishData != null)
-            {
-                _publishData(message, type);
-            }
             Trace.WriteLineIf(_debugSwitch.TraceInfo, message, _debugSwitch.DisplayName);
         }
     }
@@ -47,29 +36,20 @@ namespace Agilent.SA.LicenseHandler
     /// </summary>
     internal sealed class ModuleLicenseInfo
     {
-        public string Feature { get; set; }
-        public string OptionCode { get; set; }
-        public string EnabledBy { get; set; }
+        public string Feature { get; }
+        public string OptionCode { get; }
+        public string EnabledBy { get; }
     }
 
     /// <summary>
     /// The licenses held in the secure storage of the hardware module named by the host id model
-    /// and serial number. This controller has no module connection, so no module storage can be
-    /// read: the manager reports the module's storage as not initialized and holds no licenses.
+    /// and serial number: none, with no module connection
     /// </summary>
     internal sealed class ModularSAModuleLicenseManager : IPhysicalLicenseSource, IDisposable
     {
-        private readonly string _model;
-        private readonly string _serial;
-        /// <summary>
-        /// The manager of the module model,serial; the validator answers for, and deletes, the
-        /// engine's module-upgrade licenses, which a connected module takes over
-        /// </summary>
         public ModularSAModuleLicenseManager(string model, string serial, IExternalLicenseValidator validator)
         {
-            _model = model;
-            _serial = serial;
-            ModularSAReporting.Report(string.Format("No module storage for host id '{0},{1}'; no module licenses", _model, _serial), EventLogEntryType.Information);
+            ModularSAReporting.Report(string.Format("No module storage for host id '{0},{1}'; no module licenses", model, serial));
         }
 
         #region Module licenses
@@ -82,9 +62,6 @@ namespace Agilent.SA.LicenseHandler
             get { return false; }
         }
 
-        /// <summary>
-        /// The module's licenses: none
-        /// </summary>
         public IEnumerable<ModuleLicenseInfo> LicensedInfo
         {
             get { return new ModuleLicenseInfo[0]; }
@@ -95,29 +72,19 @@ namespace Agilent.SA.LicenseHandler
         /// </summary>
         public bool ValidateModelNumber(string model)
         {
-            return ModuleInitialized && string.Equals(model, _model, StringComparison.OrdinalIgnoreCase);
+            return ModuleInitialized;
         }
 
         public bool IsFeatureLicensed(string feature)
         {
-            return IsFeatureLicensed(feature, PhysicalLicenseKey.AnyVersion);
+            return false;
         }
 
         public bool IsFeatureLicensed(string feature, string version)
         {
-            foreach (string installed in GetLicenseVersions(feature))
-            {
-                if (version == PhysicalLicenseKey.AnyVersion || installed == version)
-                {
-                    return true;
-                }
-            }
             return false;
         }
 
-        /// <summary>
-        /// The versions of the feature the module holds: none
-        /// </summary>
         public IEnumerable<string> GetLicenseVersions(string feature)
         {
             return new List<string>();
@@ -125,7 +92,7 @@ namespace Agilent.SA.LicenseHandler
 
         public string GetEnabledByText(string feature)
         {
-            return IsFeatureLicensed(feature) ? string.Format("Enabled by module {0},{1}", _model, _serial) : string.Empty;
+            return string.Empty;
         }
 
         #endregion
@@ -149,7 +116,7 @@ namespace Agilent.SA.LicenseHandler
 
         public bool IsActiveLicense(PhysicalLicenseKey licenseKey)
         {
-            return IsFeatureLicensed(licenseKey.Feature, licenseKey.VersionText);
+            return false;
         }
 
         public bool TryCheckout(PhysicalLicenseKey licenseKey)
@@ -164,7 +131,7 @@ namespace Agilent.SA.LicenseHandler
 
         public PhysLicCheckoutState GetCheckoutState(PhysicalLicenseKey licenseKey)
         {
-            return IsActiveLicense(licenseKey) ? PhysLicCheckoutState.CheckOutNotRequired : PhysLicCheckoutState.NotFound;
+            return PhysLicCheckoutState.NotFound;
         }
 
         #endregion
