@@ -93,7 +93,7 @@ namespace UpdateFPGA.Tests
                 // a failure outranks the shutdown a PXA update asks for
                 Assert.Contains("FPGA update finished: 0 no change, 1 updated, 1 failed. Do not reboot the instrument.", run.Log);
                 Assert.DoesNotContain("PowerManagement", run.Console);
-                Assert.DoesNotContain("LaunchXSA", run.Trace);
+                Assert.DoesNotContain("Restarting Signal Analyzer.", run.Console);
                 Assert.Equal("02.01.00.03", run.RevisionOf("LO Synthesizer"));
             }
         }
