@@ -1458,10 +1458,10 @@ namespace Agilent.SA.Utility
                                 {
                                     shutdownThisPc = false;
                                 }
-                                // -rb always acts. -rboc acts only when shutdownRequired is true.
-                                // On other platforms -rboc therefore does nothing. -rb given on
-                                // RSA/PXA was turned into -rboc during option parsing.
-                                if (!m_rebootOnChangeRequested || shutdownRequired)
+                                // -rb always acts. -rboc acts only when at least one FPGA was
+                                // updated. -rb given on RSA/PXA was turned into -rboc during option
+                                // parsing.
+                                if (!m_rebootOnChangeRequested || SubInstrumentUpdate.m_statsData._updatedCount > 0)
                                 {
                                     Shutdown(didUpdate, shutdownThisPc);           // did an update and want shutdown
                                 }

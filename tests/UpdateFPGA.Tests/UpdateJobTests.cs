@@ -180,6 +180,9 @@ namespace UpdateFPGA.Tests
                 Assert.Contains("Giving Agilent License Service another 0.0 minutes", run.Log);
                 Assert.Contains("PowerManagement: reboot requested", run.Console);
                 Assert.True(File.Exists(Path.Combine(run.Dir.Path, FlagFile)));
+
+                run.Run("-rboc", "-als", "0.01", "-F", "-f", fec);
+                Assert.Contains("PowerManagement: reboot requested", run.Console);
             }
 
             using (UpdateRun run = new UpdateRun(platform: "PXA"))
