@@ -302,9 +302,17 @@ namespace Agilent.SA.Utility
                 string msg = "Attempting to parse fpgaIndex file: " + indexFile;
                 LogParseInfo(msg);
                 XmlDocument doc = new XmlDocument();
-                // Load has no try/catch. A malformed XML file throws out of the constructor
-                // instead of moving on to the next file.
-                doc.Load(indexFile);
+                // A malformed XML file is logged and skipped, and the next file is tried.
+                try
+                {
+                    doc.Load(indexFile);
+                }
+                catch (XmlException exception)
+                {
+                    this._statusReporter.ReportException("LoadFpgaIndexData", "parsing " + Path.GetFileName(indexFile), exception);
+                    LogParseException("LoadFpgaIndexData(), parse " + Path.GetFileName(indexFile), exception);
+                    continue;
+                }
 
                 // Matches only a root element named UpdateFPGA. XML files with any other root are
                 // skipped.
@@ -349,6 +357,11 @@ namespace Agilent.SA.Utility
                             break;
                         }
                     }
+                }
+
+                if (this._fpgaIndex.Count > 0)
+                {
+                    break;
                 }
             }
 
@@ -411,6 +424,10 @@ namespace Agilent.SA.Utility
         {
             // xsvf are fpga
             List<string> sourceList = new List<string>();
+            if (!Directory.Exists(dir))
+            {
+                return false;
+            }
 
             // .xsvf files are listed before .bit files. The final update order, however, comes
             // from the SortedSet and not from this order.

@@ -40,9 +40,11 @@ namespace Agilent.SA.Utility
                 string pri = GetNodeTextValue(priority);
                 if (string.IsNullOrEmpty(pri) == false)
                 {
-                    // A failed TryParse writes 0 to _priority, so text such as "abc" gives
-                    // priority 0, which sorts first, not last.
-                    int.TryParse(pri, out _priority);
+                    // A failed TryParse writes 0 to _priority, so the default is set again.
+                    if (int.TryParse(pri, out _priority) == false)
+                    {
+                        _priority = FpgaIndexEntry.DefaultPriority;
+                    }
                 }
             }
 

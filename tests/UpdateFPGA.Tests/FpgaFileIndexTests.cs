@@ -22,7 +22,7 @@ namespace UpdateFPGA.Tests
     <HardwareID>0034.03</HardwareID>
     <CodeRevision>02.00.00.07</CodeRevision>
     <CodeFile>dif.bit</CodeFile>
-    <ProgramPriority>1</ProgramPriority>
+    <ProgramPriority>first</ProgramPriority>
   </TargetDevice>
   <TargetDevice>
     <HardwareID>0029.04</HardwareID>
@@ -51,12 +51,17 @@ namespace UpdateFPGA.Tests
                 dir.Write("fec.xsvf", "data");
                 dir.Write("dif.bit", "data");
                 dir.Write("index.xml", IndexXml);
+                dir.Write("copy.xml", IndexXml);
                 RecordingStatusReporter reporter = new RecordingStatusReporter();
 
                 FpgaFileIndex index = new FpgaFileIndex(dir.Path, reporter);
 
                 // entries are ordered by hardware id; the missing-file and no-revision entries are left out
                 Assert.Equal(new[] { "0034.03", "0041.01" }, index.FpgaIndex.Select(e => e.HardwareId));
+                // only the first index file that parses is read
+                Assert.Single(reporter.Lines, l => l.StartsWith("Read FPGA index file"));
+                // a priority that is no number sorts last
+                Assert.Equal(int.MaxValue, index.GetEntries(Assembly("0034.03", "Digital IF")).Single().Priority);
                 FpgaIndexEntry fec = index.GetEntries(Assembly("0041.01", "Front End Controller")).Single();
                 Assert.Equal("Front End Controller", fec.AssemblyName);
                 Assert.Equal("01.02.03.04", fec.Revision);
@@ -77,6 +82,7 @@ namespace UpdateFPGA.Tests
                 dir.Write("FEC_0041.01_01.02.03.04.xsvf", "data");
                 dir.Write("DIF_0034.03_02.00.00.07.bit", "data");
                 dir.Write("LO_0029.04_1.2.3.xsvf", "data");
+                dir.Write("notes.xml", "<UpdateFPGA>");
                 RecordingStatusReporter reporter = new RecordingStatusReporter();
 
                 FpgaFileIndex index = new FpgaFileIndex(dir.Path, reporter);
