@@ -675,7 +675,7 @@ namespace Agilent.SA.Utility
 
             if (m_queryrequestResults == null || m_queryrequestResults.ResultInformation.Length != 0)
             {
-                string resultInfo = m_queryrequestResults.ResultInformation[0].ToString();
+                string resultInfo = m_queryrequestResults == null ? "no query result" : m_queryrequestResults.ResultInformation[0].ToString();
                 m_updateFPGAUtils.ReportStatusDetail("Physics error: " + resultInfo);
                 // Without simulation a Physics error leaves m_hwAssemblies empty. DoUpdate then
                 // fails on the empty list unless physics is Simulated.
@@ -761,17 +761,17 @@ namespace Agilent.SA.Utility
         }
 
         /// <summary>
-        /// Physics calls this when an update request completes. A non-empty ResultInformation means
-        /// failure, and only its first entry is reported.
+        /// Physics calls this when an update request completes. A missing result or a non-empty
+        /// ResultInformation means failure, and only its first entry is reported.
         /// </summary>
         private void OnAssemblyUpdateRequestCompleted(object sender, object msvc)
         {
             CompleteEventArgs updaterequestResults = msvc as CompleteEventArgs;
 
-            if (0 != updaterequestResults.ResultInformation.Length)
+            if (updaterequestResults == null || 0 != updaterequestResults.ResultInformation.Length)
             {
                 m_updateError = true;
-                this.m_updateErrorMsg = updaterequestResults.ResultInformation[0].ToString();
+                this.m_updateErrorMsg = updaterequestResults == null ? "no update result" : updaterequestResults.ResultInformation[0].ToString();
 
                 this.m_updateFPGAUtils.WriteLineToLogFile("Fail - " + m_currentTarget.TargetDescription + " update failed. Error: " + this.m_updateErrorMsg);
                 MessageLogger.Instance.PublishData("OnAssemblyUpdateRequestCompleted: " + m_currentTarget.TargetDescription + " update failed. Error: " + this.m_updateErrorMsg + "." + Update.LogFileRef, EventLogEntryType.Error);
