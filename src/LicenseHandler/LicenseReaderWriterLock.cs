@@ -463,11 +463,14 @@ namespace Agilent.SA.LicenseHandler
 
         public string ReportLockHolders()
         {
-            // These fields are read without taking _readerTrackingState. A dump taken during a
-            // change may show an inconsistent snapshot, or String.Join may throw if the set is
-            // modified while it is enumerated.
+            // The readers are read under _readerTrackingState, so the set is not changed while it
+            // is enumerated.
             var writer = _writeLockHolder < 0 ? "none" : _writeLockHolder.ToString();
-            var readers = String.Join(", ", _readLockHolders);
+            string readers;
+            lock (_readerTrackingState)
+            {
+                readers = String.Join(", ", _readLockHolders);
+            }
             if (String.IsNullOrEmpty(readers))
             {
                 readers = "none";
@@ -479,9 +482,11 @@ namespace Agilent.SA.LicenseHandler
         public static string[] ReportAllLockHolders()
         {
             List<string> report = new List<string>();
-            // Read outside the _instanceList lock, so a concurrent register or unregister can
-            // interfere with ToArray.
-            var instances = _instanceList.Values.ToArray();
+            LicenseReaderWriterLock[] instances;
+            lock (_instanceList)
+            {
+                instances = _instanceList.Values.ToArray();
+            }
 
             report.Add($"{instances.Length} LicenseReaderWriterLock instance(s):");
             foreach (var item in instances)

@@ -236,7 +236,7 @@ namespace Agilent.SA.LicenseHandler
         /// <param name="groupType">Whether to use feature, baseid, or license group to define the requested group.</param>
         public void SubscribeToGroup(string groupId, GroupByEnum groupType, PhysicalLicenseGroupChangedDelegate handler)
         {
-            _stateLock.DoInReadLock(DoSubscribeToGroup, groupId, groupType, handler);
+            _stateLock.DoInWriteLock(DoSubscribeToGroup, groupId, groupType, handler);
         }
 
         /// <summary>Unsubscribe from the group chanbed event.</summary>
@@ -592,9 +592,8 @@ namespace Agilent.SA.LicenseHandler
                 // subscribe with anythig but a ILogicaLicenseId you will get the name of the combined ILogicalLicense.
                 object loggingObj = handler.Target;
                 ILogicalLicenseId loggingObjAsLicenseId = loggingObj as ILogicalLicenseId;
-                // handler.Target is null for a static method, so GetType would throw when verbose
-                // tracing is on.
-                string  name = loggingObjAsLicenseId != null  ? loggingObjAsLicenseId.Feature  : loggingObj.GetType().Name;
+                // handler.Target is null for a static method, so its declaring type is named.
+                string  name = loggingObjAsLicenseId != null  ? loggingObjAsLicenseId.Feature  : (loggingObj != null ? loggingObj.GetType() : handler.Method.DeclaringType).Name;
 
                 StringBuilder builder = new StringBuilder();
                 builder.AppendFormat("{0} subscribed to {1}", name, groupId);
@@ -656,7 +655,7 @@ namespace Agilent.SA.LicenseHandler
                 // unsubscribe with anythig but a ILogicaLicenseId you will get the name of the combined ILogicalLicense.
                 object loggingObj = handler.Target;
                 ILogicalLicenseId loggingObjAsLicenseId = loggingObj as ILogicalLicenseId;
-                string name = loggingObjAsLicenseId != null  ? loggingObjAsLicenseId.Feature  : loggingObj.GetType().Name;
+                string name = loggingObjAsLicenseId != null  ? loggingObjAsLicenseId.Feature  : (loggingObj != null ? loggingObj.GetType() : handler.Method.DeclaringType).Name;
                 
                 StringBuilder builder = new StringBuilder();
                 builder.AppendFormat("{0} unsubscribed from {1}", name, groupId);
@@ -983,12 +982,15 @@ namespace Agilent.SA.LicenseHandler
             }
 
             /// <summary>
-            /// Unlike AddToGroup there is no null or whitespace mapping here, so a null groupId
-            /// throws on Trim. A name is appended to groupNameResults only when the key was found
-            /// in the group.
+            /// Like AddToGroup, empty, whitespace or null group IDs all name the empty-string group.
+            /// A name is appended to groupNameResults only when the key was found in the group.
             /// </summary>
             public bool RemoveFromGroup(string groupId, PhysicalLicenseKey key, List<string> groupNameResults)
             {
+                if (string.IsNullOrWhiteSpace(groupId))
+                {
+                    groupId = string.Empty;
+                }
                 groupId = groupId.Trim().ToUpperInvariant();
                 if (!ContainsKey(groupId))
                 {
