@@ -414,11 +414,10 @@ namespace Agilent.SA.Utility
                 m_waitForAlsRunningSec = 90;
             }
 
-            // CPU budget is 0.15 s per licence, and any result under 5 is replaced by 3. For
-            // example, 20 licences give 3.0 s, 40 licences give 3 s instead of 6.0 s, and 100
-            // licences give 15.0 s.
+            // CPU budget is 0.15 s per licence, at least 3 s. For example, 20 licences give
+            // 3.0 s, 40 licences give 6.0 s, and 100 licences give 15.0 s.
             m_waitForAlsCpuSec = licenseCount * 0.15;
-            if (m_waitForAlsCpuSec < 5)
+            if (m_waitForAlsCpuSec < 3)
             {
                 m_waitForAlsCpuSec = 3;
             }

@@ -553,7 +553,7 @@ namespace Agilent.SA.Utility
                 // Must be the same HW ID, attempt to compare by filename
                 if (String.IsNullOrEmpty(_name) && String.IsNullOrEmpty(other._name))
                 {
-                    return 0;
+                    compareResult = 0;
                 }
                 else if (String.IsNullOrEmpty(_name))
                 {

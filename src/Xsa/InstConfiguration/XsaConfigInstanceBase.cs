@@ -165,6 +165,7 @@ namespace Xsa.InstConfiguration
                             "XsaConfigInstanceBase.Instance",
                             false,
                             "Singleton XsaConfigInstanceBase has not yet been created");
+                        return null;
                     }
 
                     // Reads through the singleton, not this object, so any instance, even a
@@ -189,6 +190,7 @@ namespace Xsa.InstConfiguration
                             "XsaConfigInstanceBase.Instance",
                             false,
                             "Singleton XsaConfigInstanceBase has not yet been created");
+                        return null;
                     }
 
                     // Same as PublicInterface: the result always comes from the singleton, never
